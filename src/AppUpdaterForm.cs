@@ -187,7 +187,7 @@ namespace ApplicationUpdater
 
             this._result = this.update.Update();
 
-            if (this._result == UpdateResult.Error)
+            if (this._result == UpdateResult.Failed)
             {
                 // A desktop-only message box needs no owner window, so it can be shown from this
                 // worker thread.
@@ -204,10 +204,10 @@ namespace ApplicationUpdater
             this.buttonRunProgram.Enabled = this.update.CanLaunchProgram();
 
             // The countdown starts only when the worker threw nothing and the update did not
-            // report Error.
+            // report Failed.
             if (e.Error == null)
             {
-                if (this._result != UpdateResult.Error)
+                if (this._result != UpdateResult.Failed)
                 {
                     // With a 1000 ms interval, the label shows 5, then 4 down to 1, and the fifth
                     // tick launches the program, so about five seconds pass.

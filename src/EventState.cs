@@ -1,0 +1,10 @@
+namespace ApplicationUpdater
+{
+  internal enum EventState
+  {
+    Unknown,
+    OK,
+    Failed,
+    Working
+  }
+}

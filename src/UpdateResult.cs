@@ -1,0 +1,9 @@
+namespace ApplicationUpdater
+{
+  internal enum UpdateResult
+  {
+    Success,
+    Updated,
+    Failed
+  }
+}
