@@ -228,6 +228,8 @@ namespace ApplicationUpdater
             this.timerCount--;
             if (this.timerCount <= 0)
             {
+                // Stopped first, so no further tick retries the launch while an error box is open.
+                this.timer.Enabled = false;
                 if (this.update.CanLaunchProgram())
                 {
                     try
@@ -265,10 +267,12 @@ namespace ApplicationUpdater
             // The countdown is not restarted after the settings dialog closes.
             this.timer.Enabled = false;
             
-            SettingsForm settingsForm = new SettingsForm(this.update);
-            settingsForm.Owner = this;
+            using (SettingsForm settingsForm = new SettingsForm(this.update))
+            {
+                settingsForm.Owner = this;
 
-            settingsForm.ShowDialog();
+                settingsForm.ShowDialog();
+            }
         }
 
         private void labelUpdateCompleted_Click(object sender, EventArgs e)

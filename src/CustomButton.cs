@@ -77,17 +77,21 @@ namespace ApplicationUpdater
       if (img != null)
       {
         e.Graphics.DrawImage(img, 0, 0, ClientRectangle, GraphicsUnit.Pixel);
+        img.Dispose();
       }
 
       if (Text.Length > 0)
       {
         SizeF size = e.Graphics.MeasureString(Text, Font);
 
-        e.Graphics.DrawString(Text, Font
-          , new SolidBrush(ForeColor)
-          , (ClientSize.Width - size.Width) / 2f
-          , (ClientSize.Height - size.Height) / 2f
-          );
+        using (SolidBrush brush = new SolidBrush(ForeColor))
+        {
+          e.Graphics.DrawString(Text, Font
+            , brush
+            , (ClientSize.Width - size.Width) / 2f
+            , (ClientSize.Height - size.Height) / 2f
+            );
+        }
       }
       base.OnPaint(e);
     }

@@ -16,10 +16,10 @@ namespace ApplicationUpdater
 
     protected override void OnPaint(PaintEventArgs e)
     {
-      Rectangle r = e.ClipRectangle;
+      Rectangle r = ClientRectangle;
       r.Width = (int)(r.Width * ((double)Value / Maximum)) - 4;
       if (ProgressBarRenderer.IsSupported)
-        ProgressBarRenderer.DrawHorizontalBar(e.Graphics, e.ClipRectangle);
+        ProgressBarRenderer.DrawHorizontalBar(e.Graphics, ClientRectangle);
       r.Height = r.Height - 4;
 
       e.Graphics.FillRectangle(brush, 2, 2, r.Width, r.Height);

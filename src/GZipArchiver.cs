@@ -28,24 +28,24 @@ namespace ApplicationUpdater
       byte[] buffer = new byte[4];
       while (true)
       {
-        if (stream.Read(buffer, 0, 4) < 4)
+        if (ReadFull(stream, buffer, 4) < 4)
           break;
 
         int len = System.BitConverter.ToInt32(buffer, 0);
         byte[] nameBuffer = new byte[len];
 
-        if (stream.Read(nameBuffer, 0, len) < len)
+        if (ReadFull(stream, nameBuffer, len) < len)
           break;
 
         string outFile = absFolder + Encoding.UTF8.GetString(nameBuffer);
 
-        if (stream.Read(buffer, 0, 4) < 4)
+        if (ReadFull(stream, buffer, 4) < 4)
           break;
 
         len = System.BitConverter.ToInt32(buffer, 0);
         byte[] fileBuffer = new byte[len];
 
-        if (stream.Read(fileBuffer, 0, len) < len)
+        if (ReadFull(stream, fileBuffer, len) < len)
           break;
 
         if (!IsInsideFolder(outFile, absFolder))
@@ -60,6 +60,15 @@ namespace ApplicationUpdater
           writer.Write(fileBuffer);
         }
       }
+    }
+
+    private static int ReadFull(Stream stream, byte[] buffer, int count)
+    {
+      int total = 0;
+      int read;
+      while (total < count && (read = stream.Read(buffer, total, count - total)) > 0)
+        total += read;
+      return total;
     }
 
     private static bool IsInsideFolder(string path, string folder)

@@ -86,6 +86,14 @@ namespace ApplicationUpdater
           return false;
         }
       }
+      // Parts that only the update version has count against an installed 0.
+      for (int i = programVersion.Length; i < updateVersion.Length; i++)
+      {
+        if (updateVersion[i] > 0)
+        {
+          return true;
+        }
+      }
       return false;
     }
   }

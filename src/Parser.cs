@@ -40,7 +40,7 @@ namespace ApplicationUpdater
                 program.AssemblyPath = CorrectPath(subNode.Attributes["AssemblyPath"].Value, filename);
                 manifest.Programs.Add(program);
               }
-              else
+              else if (subNode.NodeType != XmlNodeType.Comment)
                 throw new UpdateException(Resources.Resources.SettingsReadFailed, null);
             }
           }
