@@ -11,10 +11,10 @@ namespace ApplicationUpdater
 {
     internal class AppUpdaterForm : Form
     {
-        private Updater update;
+        private Updater updater;
         private UpdateResult _result;
         private int timerCount = 0;
-        private Dictionary<string, Label> controls;
+        private Dictionary<string, Label> eventLabels;
 
         private IContainer components;
         private Label labelCheckingVersions;
@@ -35,31 +35,31 @@ namespace ApplicationUpdater
         public AppUpdaterForm(string updateFilePath)
         {
             this.InitializeComponent();
-            this.update = new Updater(updateFilePath);
+            this.updater = new Updater(updateFilePath);
 
-            this.controls = new Dictionary<string, Label>();
-            this.controls.Add("VERSIONCHECK", this.labelCheckingVersions);
-            this.controls.Add("UPDATINGPROGRAM", this.labelUpdatingProgram);
-            this.controls.Add("UPDATECOMPLETED", this.labelUpdateCompleted);
+            this.eventLabels = new Dictionary<string, Label>();
+            this.eventLabels.Add("VERSIONCHECK", this.labelCheckingVersions);
+            this.eventLabels.Add("UPDATINGPROGRAM", this.labelUpdatingProgram);
+            this.eventLabels.Add("UPDATECOMPLETED", this.labelUpdateCompleted);
 
-            this.update.FileDownloadEnd += new EventHandler<FileDownloadEndEventArgs>(this.update_FileDownloadEnd);
-            this.update.FileDownloading += new EventHandler<FileDownloadingEventArgs>(this.update_FileDownloading);
-            this.update.FileDownloadStart += new EventHandler<FileDownloadStartEventArgs>(this.update_FileDownloadStart);
-            this.update.NewEvent += new EventHandler<NewEventArgs>(this.update_NewEvent);
+            this.updater.FileDownloadEnd += new EventHandler<FileDownloadEndEventArgs>(this.updater_FileDownloadEnd);
+            this.updater.FileDownloading += new EventHandler<FileDownloadingEventArgs>(this.updater_FileDownloading);
+            this.updater.FileDownloadStart += new EventHandler<FileDownloadStartEventArgs>(this.updater_FileDownloadStart);
+            this.updater.NewEvent += new EventHandler<NewEventArgs>(this.updater_NewEvent);
 
             this.buttonRunProgram.Enabled = false;
             this.buttonSettings.Enabled = false;
             this.buttonClose.Enabled = false;
         }
 
-        private void update_NewEvent(object sender, NewEventArgs e)
+        private void updater_NewEvent(object sender, NewEventArgs e)
         {
             // Update() runs on the worker thread, so its events arrive there; Invoke marshals to
             // the UI thread and blocks the worker until the icon is set.
             this.Invoke(new MethodInvoker(delegate
             {
                 // EventName must be one of the three keys added in the constructor.
-                Label l = this.controls[e.EventName];
+                Label l = this.eventLabels[e.EventName];
 
                 if (l != null)
                 {
@@ -88,7 +88,7 @@ namespace ApplicationUpdater
             }));
         }
 
-        private void update_FileDownloadStart(object sender, FileDownloadStartEventArgs e)
+        private void updater_FileDownloadStart(object sender, FileDownloadStartEventArgs e)
         {
             this.Invoke(new MethodInvoker(delegate
             {
@@ -98,7 +98,7 @@ namespace ApplicationUpdater
             }));
         }
 
-        private void update_FileDownloading(object sender, FileDownloadingEventArgs e)
+        private void updater_FileDownloading(object sender, FileDownloadingEventArgs e)
         {
             // Maximum is set before Value so the new value is never checked against an older,
             // smaller maximum.
@@ -110,7 +110,7 @@ namespace ApplicationUpdater
             }));
         }
 
-        private void update_FileDownloadEnd(object sender, FileDownloadEndEventArgs e)
+        private void updater_FileDownloadEnd(object sender, FileDownloadEndEventArgs e)
         {
             this.Invoke(new MethodInvoker(delegate
             {
@@ -130,7 +130,7 @@ namespace ApplicationUpdater
             this.Close();
         }
 
-        private void MainForm_Shown(object sender, EventArgs e)
+        private void AppUpdaterForm_Shown(object sender, EventArgs e)
         {
             // Starting the worker only once the form is shown ensures a window handle exists for
             // the Invoke calls made by the update events.
@@ -163,11 +163,11 @@ namespace ApplicationUpdater
             // If the user declines, the form stays open.
             if (run)
             {
-                if (this.update.CanLaunchProgram())
+                if (this.updater.CanLaunchProgram())
                 {
                     try
                     {
-                        this.update.LaunchProgram();
+                        this.updater.LaunchProgram();
                     }
                     catch (Exception ex)
                     {
@@ -185,13 +185,13 @@ namespace ApplicationUpdater
             // current culture.
             Thread.CurrentThread.CurrentUICulture = CultureInfo.CurrentCulture;
 
-            this._result = this.update.Update();
+            this._result = this.updater.Update();
 
             if (this._result == UpdateResult.Failed)
             {
                 // A desktop-only message box needs no owner window, so it can be shown from this
                 // worker thread.
-                MessageBox.Show(this.update.ErrorString, string.Empty, MessageBoxButtons.OK, MessageBoxIcon.Error, MessageBoxDefaultButton.Button1, MessageBoxOptions.DefaultDesktopOnly);
+                MessageBox.Show(this.updater.ErrorString, string.Empty, MessageBoxButtons.OK, MessageBoxIcon.Error, MessageBoxDefaultButton.Button1, MessageBoxOptions.DefaultDesktopOnly);
             }
         }
 
@@ -201,7 +201,7 @@ namespace ApplicationUpdater
             // update finishes.
             this.buttonSettings.Enabled = true;
             this.buttonClose.Enabled = true;
-            this.buttonRunProgram.Enabled = this.update.CanLaunchProgram();
+            this.buttonRunProgram.Enabled = this.updater.CanLaunchProgram();
 
             // The countdown starts only when the worker threw nothing and the update did not
             // report Failed.
@@ -230,11 +230,11 @@ namespace ApplicationUpdater
             {
                 // Stopped first, so no further tick retries the launch while an error box is open.
                 this.timer.Enabled = false;
-                if (this.update.CanLaunchProgram())
+                if (this.updater.CanLaunchProgram())
                 {
                     try
                     {
-                        this.update.LaunchProgram();
+                        this.updater.LaunchProgram();
                     }
                     catch (Exception ex)
                     {
@@ -267,7 +267,7 @@ namespace ApplicationUpdater
             // The countdown is not restarted after the settings dialog closes.
             this.timer.Enabled = false;
             
-            using (SettingsForm settingsForm = new SettingsForm(this.update))
+            using (SettingsForm settingsForm = new SettingsForm(this.updater))
             {
                 settingsForm.Owner = this;
 
@@ -425,7 +425,7 @@ namespace ApplicationUpdater
             this.ForeColor = Color.FromArgb(64, 64, 64);
             this.FormBorderStyle = FormBorderStyle.None;
             this.Name = "AppUpdaterForm";
-            this.Shown += new EventHandler(this.MainForm_Shown);
+            this.Shown += new EventHandler(this.AppUpdaterForm_Shown);
             this.MouseClick += new MouseEventHandler(this.AppUpdaterForm_MouseClick);
             ((ISupportInitialize)this.pictureBox1).EndInit();
             ((ISupportInitialize)this.buttonClose).EndInit();

@@ -7,7 +7,7 @@ namespace ApplicationUpdater
 {
     internal class SettingsForm : Form
     {
-        private Updater update;
+        private Updater updater;
 
         private IContainer components = null;
         private Label labelServer;
@@ -26,13 +26,13 @@ namespace ApplicationUpdater
         private Button buttonOK;
         private Button buttonCancel;
 
-        public SettingsForm(Updater update)
+        public SettingsForm(Updater updater)
         {
             this.InitializeComponent();
-            this.update = update;
+            this.updater = updater;
 
             Settings settings = Settings.Default;
-            this.textBoxServer.Text = this.update.GetServerPath();
+            this.textBoxServer.Text = this.updater.GetServerPath();
             this.checkBoxUseProxy.Checked = settings.UseProxy;
             this.checkBoxUseDefaultProxy.Checked = settings.UseDefaultProxy;
             this.textBoxProxyHost.Text = settings.ProxyHost;
@@ -46,7 +46,7 @@ namespace ApplicationUpdater
         {
             try
             {
-                Helper.ChangeServer(this.update.UpdateFilePath, this.textBoxServer.Text);
+                Helper.ChangeServer(this.updater.UpdateFilePath, this.textBoxServer.Text);
             }
             catch (UpdateException ex)
             {
