@@ -151,7 +151,7 @@ namespace ApplicationUpdater
             }
             else
             {
-                if (System.Windows.Forms.MessageBox.Show(Resources.Resources.OldVersionWarning, string.Empty, MessageBoxButtons.YesNo, MessageBoxIcon.Question, MessageBoxDefaultButton.Button1, MessageBoxOptions.DefaultDesktopOnly) == DialogResult.Yes)
+                if (MessageBox.Show(Resources.Resources.OldVersionWarning, string.Empty, MessageBoxButtons.YesNo, MessageBoxIcon.Question, MessageBoxDefaultButton.Button1, MessageBoxOptions.DefaultDesktopOnly) == DialogResult.Yes)
                 {
                     run = true;
                 }

@@ -12,7 +12,7 @@ namespace ApplicationUpdater
     private bool pressed;
     private bool hovered;
 
-    public Image BackgroundImage
+    public new Image BackgroundImage
     {
       get { return this.backgroundImage; }
       set { this.backgroundImage = value; }

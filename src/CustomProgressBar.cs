@@ -10,7 +10,7 @@ namespace ApplicationUpdater
       this.SetStyle(ControlStyles.UserPaint, true);
       this.SetStyle(ControlStyles.DoubleBuffer, true);
       this.brush =
-      new SolidBrush(System.Drawing.ColorTranslator.FromHtml("#FE7205"));
+      new SolidBrush(ColorTranslator.FromHtml("#FE7205"));
     }
     private SolidBrush brush;
 

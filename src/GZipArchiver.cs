@@ -31,7 +31,7 @@ namespace ApplicationUpdater
         if (ReadFull(stream, buffer, 4) < 4)
           break;
 
-        int len = System.BitConverter.ToInt32(buffer, 0);
+        int len = BitConverter.ToInt32(buffer, 0);
         byte[] nameBuffer = new byte[len];
 
         if (ReadFull(stream, nameBuffer, len) < len)
@@ -42,7 +42,7 @@ namespace ApplicationUpdater
         if (ReadFull(stream, buffer, 4) < 4)
           break;
 
-        len = System.BitConverter.ToInt32(buffer, 0);
+        len = BitConverter.ToInt32(buffer, 0);
         byte[] fileBuffer = new byte[len];
 
         if (ReadFull(stream, fileBuffer, len) < len)

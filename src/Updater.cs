@@ -370,10 +370,9 @@ namespace ApplicationUpdater
 		/// <param name="filePathInServer">File path in the server.</param>
 		private void DownloadUpdate(string localPath, string filePathInServer)
 		{
-			string addressOfFileToDownload = filePathInServer;
 			try
 			{
-				downloader.DownloadFile(addressOfFileToDownload, localPath);
+				downloader.DownloadFile(filePathInServer, localPath);
 			}
 			catch (WebException e)
 			{
